@@ -37,11 +37,6 @@ public sealed class StartOfRound : MonoBehaviour
 
     private void Awake() => Instance = this;
 
-    private void OnDestroy()
-    {
-        if (Instance == this) Instance = null;
-    }
-
     private void LateUpdate()
     {
         if (_delayedVoiceUpdateAt >= 0f && Time.unscaledTime >= _delayedVoiceUpdateAt)

@@ -18,11 +18,6 @@ namespace Unity.Netcode
 
         private void Awake() => Singleton = this;
 
-        private void OnDestroy()
-        {
-            if (Singleton == this) Singleton = null;
-        }
-
         public bool StartHost() => Begin(server: true);
 
         public bool StartClient() => Begin(server: false);

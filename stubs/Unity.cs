@@ -11,13 +11,26 @@ namespace UnityEngine
 
     public class Object
     {
+        private bool _destroyed;
+
         public string name { get; set; }
         public HideFlags hideFlags { get; set; }
+
+        // As in Unity, a destroyed object compares equal to null.
+        public static bool operator ==(Object a, Object b) =>
+            ReferenceEquals(a, b) || (a is null || a._destroyed) && (b is null || b._destroyed);
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        public override bool Equals(object other) => ReferenceEquals(this, other);
+
+        public override int GetHashCode() => base.GetHashCode();
 
         public static void DontDestroyOnLoad(Object target) { }
 
         public static void Destroy(Object obj)
         {
+            obj._destroyed = true;
             if (obj is GameObject go)
             {
                 foreach (var c in go.Components.ToArray()) Destroy(c);
