@@ -96,7 +96,7 @@ namespace BetterVoice.Diagnostics
                     $"  Player {i} '{player.playerUsername}' (client {player.playerClientId}, steam {player.playerSteamId}, dissonance {dissonanceId ?? "none"}): "
                     + $"binding={(isLocal ? "local" : bound ? "bound" : "UNBOUND")}, route={route}, "
                     + (hasPeer ? Describe(peerDiag) : "ping=n/a") + ", "
-                    + $"loss={(state?.PacketLoss is float loss ? loss.ToString("P1") : "n/a")}, "
+                    + $"loss={(state?.PacketLoss is float loss ? (loss * 100f).ToString("0.0") + "%" : "n/a")}, "
                     + $"jitter={(state?.Jitter is float jitter ? (jitter * 1000f).ToString("0") + "ms" : "n/a")}, "
                     + (audio == null ? "audio=none" : $"audio=playing:{audio.isPlaying} muted:{audio.mute} volume:{audio.volume:0.00}"));
             }
