@@ -52,7 +52,6 @@ namespace BepInEx
     public sealed class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -89,10 +88,8 @@ namespace BepInEx.Bootstrap
                 {
                     if (byGuid.TryGetValue(dep.DependencyGUID, out var depType)) Load(depType);
                 }
-                var info = new PluginInfo { Metadata = Meta(type) };
-                PluginInfos[info.Metadata.GUID] = info;
-                var add = typeof(GameObject).GetMethod(nameof(GameObject.AddComponent))!.MakeGenericMethod(type);
-                info.Instance = (BaseUnityPlugin)add.Invoke(manager, null);
+                PluginInfos[Meta(type).GUID] = new PluginInfo { Metadata = Meta(type) };
+                typeof(GameObject).GetMethod(nameof(GameObject.AddComponent))!.MakeGenericMethod(type).Invoke(manager, null);
             }
 
             foreach (var type in pluginTypes) Load(type);
@@ -188,7 +185,6 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             var section = "";
             foreach (var raw in File.ReadAllLines(configPath))
@@ -202,8 +198,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -228,15 +222,14 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
         public void LogDebug(object data) => Write("Debug", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level}:{_sourceName}] {data}");
     }
 }

@@ -69,18 +69,16 @@ namespace LethalConfig.ConfigItems
     {
         public string Section { get; protected set; }
         public string Name { get; protected set; }
-        public BaseOptions Options { get; protected set; }
     }
 
     /// <summary>An item bound to a config entry; setting Entry.BoxedValue is the menu's change.</summary>
     public abstract class BaseValueConfigItem : BaseConfigItem
     {
-        protected BaseValueConfigItem(ConfigEntryBase entry, BaseOptions options)
+        protected BaseValueConfigItem(ConfigEntryBase entry)
         {
             Entry = entry;
             Section = entry.Definition.Section;
             Name = entry.Definition.Key;
-            Options = options;
         }
 
         public ConfigEntryBase Entry { get; }
@@ -88,22 +86,22 @@ namespace LethalConfig.ConfigItems
 
     public sealed class IntSliderConfigItem : BaseValueConfigItem
     {
-        public IntSliderConfigItem(ConfigEntry<int> entry, IntSliderOptions options) : base(entry, options) { }
+        public IntSliderConfigItem(ConfigEntry<int> entry, IntSliderOptions options) : base(entry) { }
     }
 
     public sealed class FloatSliderConfigItem : BaseValueConfigItem
     {
-        public FloatSliderConfigItem(ConfigEntry<float> entry, FloatSliderOptions options) : base(entry, options) { }
+        public FloatSliderConfigItem(ConfigEntry<float> entry, FloatSliderOptions options) : base(entry) { }
     }
 
     public sealed class BoolCheckBoxConfigItem : BaseValueConfigItem
     {
-        public BoolCheckBoxConfigItem(ConfigEntry<bool> entry, BoolCheckBoxOptions options) : base(entry, options) { }
+        public BoolCheckBoxConfigItem(ConfigEntry<bool> entry, BoolCheckBoxOptions options) : base(entry) { }
     }
 
     public sealed class EnumDropDownConfigItem<T> : BaseValueConfigItem where T : Enum
     {
-        public EnumDropDownConfigItem(ConfigEntry<T> entry, EnumDropDownOptions options) : base(entry, options) { }
+        public EnumDropDownConfigItem(ConfigEntry<T> entry, EnumDropDownOptions options) : base(entry) { }
     }
 
     public sealed class GenericButtonConfigItem : BaseConfigItem
@@ -112,13 +110,8 @@ namespace LethalConfig.ConfigItems
         {
             Section = section;
             Name = name;
-            Description = description;
-            ButtonText = buttonText;
             ButtonHandler = buttonHandler;
         }
-
-        public string Description { get; }
-        public string ButtonText { get; }
         /// <summary>What the menu runs when the button is clicked.</summary>
         public Action ButtonHandler { get; }
     }

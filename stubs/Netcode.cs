@@ -18,18 +18,13 @@ namespace Unity.Netcode
 
         private void Awake() => Singleton = this;
 
-        public bool StartHost() => Begin(server: true);
-
-        public bool StartClient() => Begin(server: false);
-
-        public void Shutdown() => IsListening = IsServer = IsConnectedClient = false;
-
-        private bool Begin(bool server)
+        public bool StartHost()
         {
-            IsListening = IsConnectedClient = true;
-            IsServer = server;
+            IsListening = IsServer = IsConnectedClient = true;
             return true;
         }
+
+        public void Shutdown() => IsListening = IsServer = IsConnectedClient = false;
     }
 }
 

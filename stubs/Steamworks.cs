@@ -153,8 +153,6 @@ namespace Steamworks
 
         public ConnectionInfo ConnectionInfo => Relay.Ends.TryGetValue(Connection.Id, out var end) ? end.Info : default;
 
-        public virtual void OnConnecting(ConnectionInfo info) => Connecting = true;
-
         public virtual void OnConnected(ConnectionInfo info)
         {
             Connected = true;

@@ -43,8 +43,7 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : class =>
-            Scene.GameObjects.Where(g => includeInactive || g.activeInHierarchy)
-                .SelectMany(g => g.Components).OfType<T>().ToArray();
+            Scene.GameObjects.SelectMany(g => g.Components).OfType<T>().ToArray();
 
         public static T FindObjectOfType<T>() where T : class => FindObjectsOfType<T>().FirstOrDefault();
     }
@@ -61,9 +60,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component, new()
         {
@@ -76,7 +72,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => Components.OfType<T>().FirstOrDefault();
 
         public T GetComponentInChildren<T>() where T : class =>
-            GetComponent<T>() ?? Scene.GameObjects.Where(g => g.transform.parent == transform && g.activeInHierarchy)
+            GetComponent<T>() ?? Scene.GameObjects.Where(g => g.transform.parent == transform)
                 .Select(g => g.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
     }
 
@@ -97,7 +93,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => enabled;
     }
 
     public class MonoBehaviour : Behaviour { }
