@@ -80,8 +80,7 @@ namespace BetterVoice.Diagnostics
 
                 string dissonanceId = player.gameObject.GetComponentInChildren<IDissonancePlayer>()?.PlayerId;
                 var state = player.voicePlayerState;
-                bool isLocal = state != null && state.IsLocalPlayer
-                    || GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == player;
+                bool isLocal = GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == player;
                 bool bound = state != null && player.currentVoiceChatAudioSource != null && player.currentVoiceChatIngameSettings != null;
 
                 // A peer counts as P2P only while its connection is bound to the Dissonance session.
