@@ -163,7 +163,7 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                var clamped = (T)(Description.AcceptableValues?.Clamp(value) ?? value);
+                var clamped = Clamped(value);
                 if (EqualityComparer<T>.Default.Equals(clamped, _value)) return;
                 _value = clamped;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
@@ -176,7 +176,9 @@ namespace BepInEx.Configuration
             set => Value = (T)value;
         }
 
-        internal void Init(T value) => _value = (T)(Description.AcceptableValues?.Clamp(value) ?? value);
+        internal void Init(T value) => _value = Clamped(value);
+
+        private T Clamped(T value) => (T)(Description.AcceptableValues?.Clamp(value) ?? value);
     }
 
     public sealed class ConfigFile
