@@ -795,7 +795,7 @@ namespace BetterVoice.Networking
                             }
                             else
                             {
-                                successCount++;
+                                _relayFallbackScratch.Add(dest);
                             }
                         }
                     }
