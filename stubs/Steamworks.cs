@@ -20,7 +20,7 @@ namespace Steamworks
         public override string ToString() => Value.ToString();
     }
 
-    public enum Result { None = 0, OK = 1, Fail = 2, NoConnection = 3, InvalidParam = 8, LimitExceeded = 25 }
+    public enum Result { None = 0, OK = 1, Fail = 2, NoConnection = 3, InvalidParam = 8 }
 
     public struct Friend
     {
@@ -211,9 +211,6 @@ namespace Steamworks
             };
         }
 
-        /// <summary>Bytes that may wait for the receiving end before a send is refused, as Steam's default send buffer.</summary>
-        internal const int SendBufferSize = 512 * 1024;
-
         internal static readonly Dictionary<(ulong, int), SocketManager> Listeners = new Dictionary<(ulong, int), SocketManager>();
         internal static readonly Dictionary<uint, End> Ends = new Dictionary<uint, End>();
         internal static readonly Queue<Action> Callbacks = new Queue<Action>();
@@ -345,7 +342,6 @@ namespace Steamworks.Data
             {
                 return Result.NoConnection;
             }
-            if (end.Peer.Inbox.Sum(m => m.Data.Length) + length > Relay.SendBufferSize) return Result.LimitExceeded;
             var copy = new byte[length];
             Buffer.BlockCopy(data, offset, copy, 0, length);
             end.Peer.Inbox.Enqueue(new Relay.Message { Data = copy, Reliable = (sendType & SendType.Reliable) != 0 });

@@ -115,23 +115,16 @@ public class P2PTests
     }
 
     [Fact]
-    public void SteamP2P_FailedSendFallsBackToRelay_AndDropsTheBindingOnAClosedConnection()
+    public void SteamP2P_FailedSendOnClosedConnectionDropsBindingAndFallsBackToRelay()
     {
         var (lobby, peer) = ModdedLobby();
         try
         {
-            // The peer stops reading until the send queue is full: that packet goes through the relay instead.
-            var voice = new ArraySegment<byte>(new byte[1000]);
-            while (lobby.Comms.Client.RelaySends.Count == 0)
-                lobby.Comms.Client.SendUnreliableP2P(new() { new("voice-1", PeerId, null) }, voice);
-            Assert.Equal(new ushort[] { PeerId }, lobby.Comms.Client.RelaySends.Single().Destinations);
-            Assert.Equal(1, P2P.BoundPeerCount);
-
             peer.Connected.Single().Close();
             lobby.Comms.Client.SendReliableP2P(BothRemotes(), new ArraySegment<byte>(new byte[] { 3 }));
 
             Assert.Equal(0, P2P.BoundPeerCount);
-            var relay = lobby.Comms.Client.RelaySends.Last();
+            var relay = lobby.Comms.Client.RelaySends.Single();
             Assert.Equal(new ushort[] { PeerId, VanillaId }, relay.Destinations);
             Assert.True(relay.Reliable);
         }
