@@ -107,7 +107,7 @@ public sealed class Plugin : BaseUnityPlugin
             Logger.LogDebug("Patched: " + m.DeclaringType?.Name + "." + m.Name);
         }
 
-        Logger.LogInfo($"{"BetterVoice"} v{"1.1.1"} loaded ({patchCount} patched methods).");
+        Logger.LogInfo($"BetterVoice v1.1.1 loaded ({patchCount} patched methods).");
     }
 
     private void BindConfig()
