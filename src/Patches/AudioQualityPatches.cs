@@ -78,11 +78,11 @@ internal static class AudioQualityPatches
                     postfix: new HarmonyMethod(typeof(AudioQualityPatches), nameof(OpusEncoderCtorPostfix)));
             }
 
-            MethodInfo packetLossProp = AccessTools.PropertySetter(OpusEncoderType, "PacketLoss");
-            if (packetLossProp is not null)
+            MethodInfo packetLossSetter = AccessTools.PropertySetter(OpusEncoderType, "PacketLoss");
+            if (packetLossSetter is not null)
             {
                 harmony.Patch(
-                    original: packetLossProp,
+                    original: packetLossSetter,
                     prefix: new HarmonyMethod(typeof(AudioQualityPatches), nameof(SetPacketLossPrefix)));
             }
         }
